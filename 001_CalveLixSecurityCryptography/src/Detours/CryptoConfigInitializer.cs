@@ -1,0 +1,146 @@
+using System;
+using CalveLix.Security.Cryptography;
+using System.Security.Cryptography;
+
+namespace CalveLix.Security.Cryptography.Detours
+{
+    /// <summary>
+    /// Registers GOST names with the process-wide CryptoConfig tables. Later registrations of the
+    /// same name overwrite earlier ones, so calling these methods again only reapplies the same
+    /// mappings.
+    /// </summary>
+    internal static class CryptoConfigInitializer
+    {
+        private const string OID_GOST3410 = "1.2.643.2.2.19";
+        private const string OID_GOST3410_2012_256 = "1.2.643.7.1.1.1.1";
+        private const string OID_GOST3410_2012_512 = "1.2.643.7.1.1.1.2";
+        private const string OID_GOST3411 = "1.2.643.2.2.9";
+        /// <summary>
+        /// This string is the same as OID_GOST3410_2012_256, and the one below matches
+        /// OID_GOST3410_2012_512. MapNameToOID therefore gives the same OID for the signature and
+        /// hash names of each size.
+        /// </summary>
+        private const string OID_GOST3411_2012_256 = "1.2.643.7.1.1.1.1";
+        private const string OID_GOST3411_2012_512 = "1.2.643.7.1.1.1.2";
+        private const string OID_GOST28147 = "1.2.643.2.2.21";
+
+        /// <summary>
+        /// Maps each friendly name, type name and XML-signature URI to its OID, so that
+        /// CryptoConfig.MapNameToOID resolves any of them to the same identifier.
+        /// </summary>
+        internal static void InitOids()
+        {
+            // Every name in the array maps to the one OID. Lookups must use these strings exactly.
+            CryptoConfig.AddOID(OID_GOST3410, new string[]
+            {
+                "Gost3410",
+                "CalveLix.Security.Cryptography.Gost3410",
+                "CalveLix.Security.Cryptography.Gost3410CryptoServiceProvider",
+            });
+            CryptoConfig.AddOID(OID_GOST3410_2012_256, new string[]
+            {
+                "Gost3410_2012_256",
+                "CalveLix.Security.Cryptography.Gost3410_2012_256",
+                "CalveLix.Security.Cryptography.Gost3410_2012_256CryptoServiceProvider",
+            });
+            CryptoConfig.AddOID(OID_GOST3410_2012_512, new string[]
+            {
+                "Gost3410_2012_512",
+                "CalveLix.Security.Cryptography.Gost3410_2012_512",
+                "CalveLix.Security.Cryptography.Gost3410_2012_512CryptoServiceProvider",
+            });
+            CryptoConfig.AddOID(OID_GOST3411, new string[]
+            {
+                "Gost3411",
+                "CalveLix.Security.Cryptography.Gost3411",
+                "CalveLix.Security.Cryptography.Gost3411+Implementation",
+                "CalveLix.Security.Cryptography.Gost3411CryptoServiceProvider",
+            });
+            CryptoConfig.AddOID(OID_GOST3411_2012_256, new string[]
+            {
+                "Gost3411_2012_256",
+                "CalveLix.Security.Cryptography.Gost3411_2012_256",
+                "CalveLix.Security.Cryptography.Gost3411_2012_256+Implementation",
+                "CalveLix.Security.Cryptography.Gost3411_2012_256CryptoServiceProvider",
+            });
+            CryptoConfig.AddOID(OID_GOST3411_2012_512, new string[]
+            {
+                "Gost3411_2012_512",
+                "CalveLix.Security.Cryptography.Gost3411_2012_512",
+                "CalveLix.Security.Cryptography.Gost3411_2012_512+Implementation",
+                "CalveLix.Security.Cryptography.Gost3411_2012_512CryptoServiceProvider",
+            });
+            CryptoConfig.AddOID(OID_GOST28147, new string[]
+            {
+                "Gost28147",
+                "CalveLix.Security.Cryptography.Gost28147",
+                "CalveLix.Security.Cryptography.Gost28147CryptoServiceProvider",
+            });
+            // A second call for the same OID adds the XML-signature URIs alongside the names
+            // above. It does not replace them.
+            CryptoConfig.AddOID(OID_GOST3411, new string[] {
+                "http://www.w3.org/2001/04/xmldsig-more#gostr3411",
+                "urn:ietf:params:xml:ns:cpxmlsec:algorithms:gostr3411"
+            });
+            // These hash URIs are bound to OIDs that differ from the OID_GOST3411_2012_*
+            // constants.
+            CryptoConfig.AddOID("1.2.643.7.1.1.2.2", new string[] { "urn:ietf:params:xml:ns:cpxmlsec:algorithms:gostr34112012-256" });
+            CryptoConfig.AddOID("1.2.643.7.1.1.2.3", new string[] { "urn:ietf:params:xml:ns:cpxmlsec:algorithms:gostr34112012-512" });
+        }
+        /// <summary>
+        /// Maps names to concrete types, so that CryptoConfig.CreateFromName can build HMAC,
+        /// formatter and deformatter instances. The types must be public, or AddAlgorithm throws.
+        /// </summary>
+        internal static void InitAlgorithms()
+        {
+            Type HMACGost3411Type = typeof(HMACGost3411);
+            Type HMACGost3411_2012_256Type = typeof(HMACGost3411_2012_256);
+            Type HMACGost3411_2012_512Type = typeof(HMACGost3411_2012_512);
+            Type GostSignatureFormatterType = typeof(GostSignatureFormatter);
+            Type Gost2012_256SignatureFormatterType = typeof(Gost2012_256SignatureFormatter);
+            Type Gost2012_512SignatureFormatterType = typeof(Gost2012_512SignatureFormatter);
+            Type GostSignatureDeformatterType = typeof(GostSignatureDeformatter);
+            Type Gost2012_256SignatureDeformatterType = typeof(Gost2012_256SignatureDeformatter);
+            Type Gost2012_512SignatureDeformatterType = typeof(Gost2012_512SignatureDeformatter);
+            CryptoConfig.AddAlgorithm(HMACGost3411Type, new string[]
+            {
+                 "HMACGOST3411"
+             });
+            CryptoConfig.AddAlgorithm(HMACGost3411_2012_256Type, new string[]
+            {
+                 "HMACGOST3411_2012_256"
+             });
+            CryptoConfig.AddAlgorithm(HMACGost3411_2012_512Type, new string[]
+            {
+                 "HMACGOST3411_2012_512"
+             });
+            CryptoConfig.AddAlgorithm(GostSignatureFormatterType, new string[]
+            {
+                 "CalveLix.Security.Cryptography.GostSignatureFormatter"
+             });
+            // The registered name is spelled "Gost_2012_256", unlike the type name. CreateFromName
+            // needs this exact string, and the same holds for the other 2012 formatters and
+            // deformatters.
+            CryptoConfig.AddAlgorithm(Gost2012_256SignatureFormatterType, new string[]
+            {
+                 "CalveLix.Security.Cryptography.Gost_2012_256SignatureFormatter"
+             });
+            CryptoConfig.AddAlgorithm(Gost2012_512SignatureFormatterType, new string[]
+            {
+                 "CalveLix.Security.Cryptography.Gost_2012_512SignatureFormatter"
+             });
+            CryptoConfig.AddAlgorithm(GostSignatureDeformatterType, new string[]
+            {
+                 "CalveLix.Security.Cryptography.GostSignatureDeformatter"
+             });
+            CryptoConfig.AddAlgorithm(Gost2012_256SignatureDeformatterType, new string[]
+            {
+                 "CalveLix.Security.Cryptography.Gost_2012_256SignatureDeformatter"
+             });
+            CryptoConfig.AddAlgorithm(Gost2012_512SignatureDeformatterType, new string[]
+            {
+                 "CalveLix.Security.Cryptography.Gost_2012_512SignatureDeformatter"
+             });
+        }
+    }
+}
