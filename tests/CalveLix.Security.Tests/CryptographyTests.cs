@@ -1,0 +1,147 @@
+using System;
+using System.Formats.Asn1;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using CalveLix.Detours;
+using CalveLix.Security.Cryptography;
+using CalveLix.Security.Cryptography.X509Certificates;
+using Xunit;
+
+namespace CalveLix.Security.Tests
+{
+    public class CryptographyTests
+    {
+        private const string Prefix = "CalveLix.Security.Cryptography.";
+
+        // Reference values computed once with Debian's libengine-gost-openssl (openssl dgst/enc -engine gost).
+        private static readonly byte[] Abc = Encoding.ASCII.GetBytes("abc");
+        private static readonly byte[] Key32 = Convert.FromHexString("000102030405060708090a0b0c0d0e0f101112131415161718191a1b1c1d1e1f");
+        private static readonly byte[] Rfc7836Data = Convert.FromHexString("0126bdb87800af214341456563780100");
+
+        public CryptographyTests()
+        {
+            Master.Initialize();
+        }
+
+        internal static AsymmetricAlgorithm NewKey(string kind)
+        {
+            return kind switch { "2001" => new Gost3410(), "2012_256" => new Gost3410_2012_256(), _ => new Gost3410_2012_512() };
+        }
+
+        private static string FormatterName(string kind, string role)
+        {
+            return Prefix + (kind == "2001" ? "Gost" : "Gost_" + kind) + "Signature" + role;
+        }
+
+        private static byte[] HashFor(string kind, byte[] data)
+        {
+            HashAlgorithm hash = kind switch { "2001" => new Gost3411(), "2012_256" => new Gost3411_2012_256(), _ => new Gost3411_2012_512() };
+            return hash.ComputeHash(data);
+        }
+
+        /// <summary>A certificate for the GOST public key, issued by a throwaway RSA key.</summary>
+        internal static X509Certificate2 Certificate(AsymmetricAlgorithm key, string algorithmOid)
+        {
+            Gost3410Parameters p = key switch
+            {
+                Gost3410 k => k.ExportParameters(false),
+                Gost3410_2012_256 k => k.ExportParameters(false),
+                _ => ((Gost3410_2012_512)key).ExportParameters(false),
+            };
+            AsnWriter parameters = new AsnWriter(AsnEncodingRules.DER);
+            using (parameters.PushSequence())
+            {
+                parameters.WriteObjectIdentifier(p.PublicKeyParamSet);
+                parameters.WriteObjectIdentifier(p.DigestParamSet);
+            }
+            AsnWriter keyValue = new AsnWriter(AsnEncodingRules.DER);
+            keyValue.WriteOctetString(p.PublicKey);
+            PublicKey publicKey = new PublicKey(new Oid(algorithmOid), new AsnEncodedData(parameters.Encode()), new AsnEncodedData(keyValue.Encode()));
+            X500DistinguishedName name = new X500DistinguishedName("CN=GOST test " + Guid.NewGuid());
+            using RSA issuer = RSA.Create(2048);
+            return new CertificateRequest(name, publicKey, HashAlgorithmName.SHA256).Create(new X500DistinguishedName("CN=Test issuer"),
+                X509SignatureGenerator.CreateForRSA(issuer, RSASignaturePadding.Pkcs1), DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1), new byte[] { 1, 2, 3, 4 });
+        }
+
+        [Fact]
+        public void InitializeRegistersOidsAndAlgorithms()
+        {
+            Assert.Equal("1.2.643.7.1.1.1.1", CryptoConfig.MapNameToOID("Gost3411_2012_256"));
+            Assert.Equal("1.2.643.2.2.9", CryptoConfig.MapNameToOID("http://www.w3.org/2001/04/xmldsig-more#gostr3411"));
+            Assert.Equal("1.2.643.2.2.21", CryptoConfig.MapNameToOID("Gost28147"));
+            Assert.IsType<HMACGost3411_2012_512>(CryptoConfig.CreateFromName("HMACGOST3411_2012_512"));
+            Assert.IsType<Gost2012_256SignatureFormatter>(CryptoConfig.CreateFromName(Prefix + "Gost_2012_256SignatureFormatter"));
+            Assert.IsType<GostSignatureDeformatter>(CryptoConfig.CreateFromName(Prefix + "GostSignatureDeformatter"));
+        }
+
+        [Theory]
+        [InlineData("HMACGOST3411", "bad70b61c41095bc47e1141cfaed42726a5ceebd62ce75dbbb9ad76cda9f72f7")]
+        [InlineData("HMACGOST3411_2012_256", "a1aa5f7de402d7b3d323f2991c8d4534013137010a83754fd0af6d7cd4922ed9")]
+        [InlineData("HMACGOST3411_2012_512", "a59bab22ecae19c65fbde6e5f4e9f5d8549d31f037f9df9b905500e171923a773d5f1530f2ed7e964cb2eedc29e9ad2f3afe93b2814f79f5000ffc0366c251e6")]
+        public void HmacCreatedByNameGivesPublishedValue(string name, string expected)
+        {
+            using HMAC hmac = (HMAC)CryptoConfig.CreateFromName(name);
+            hmac.Key = Key32;
+            Assert.Equal(expected, Convert.ToHexStringLower(hmac.ComputeHash(Rfc7836Data)));
+        }
+
+        [Theory]
+        [InlineData("2001", "b285056dbf18d7392d7677369524dd14747459ed8143997e163b2986f92fd42c")]
+        [InlineData("2012_256", "4e2919cf137ed41ec4fb6270c61826cc4fffb660341e0af3688cd0626d23b481")]
+        [InlineData("2012_512", "28156e28317da7c98f4fe2bed6b542d0dab85bb224445fcedaf75d46e26d7eb8d5997f3e0915dd6b7f0aab08d9c8beb0d8c64bae2ab8b3c8c6bc53b3bf0db728")]
+        public void HashGivesIndependentValue(string kind, string expected)
+        {
+            Assert.Equal(expected, Convert.ToHexStringLower(HashFor(kind, Abc)));
+        }
+
+        [Theory]
+        [InlineData("2001")]
+        [InlineData("2012_256")]
+        [InlineData("2012_512")]
+        public void SignatureRoundTripsThroughRegisteredNames(string kind)
+        {
+            AsymmetricAlgorithm key = NewKey(kind);
+            byte[] hash = HashFor(kind, Abc);
+            AsymmetricSignatureFormatter formatter = (AsymmetricSignatureFormatter)CryptoConfig.CreateFromName(FormatterName(kind, "Formatter"));
+            formatter.SetKey(key);
+            byte[] signature = formatter.CreateSignature(hash);
+            Assert.Equal(key.KeySize / 4, signature.Length);
+
+            AsymmetricSignatureDeformatter deformatter = (AsymmetricSignatureDeformatter)CryptoConfig.CreateFromName(FormatterName(kind, "Deformatter"));
+            deformatter.SetKey(key);
+            Assert.True(deformatter.VerifySignature(hash, signature));
+            hash[0] ^= 1;
+            Assert.False(deformatter.VerifySignature(hash, signature));
+            hash[0] ^= 1;
+            signature[^1] ^= 1;
+            Assert.False(deformatter.VerifySignature(hash, signature));
+
+            Assert.Throws<CryptographicException>(() => deformatter.SetKey(NewKey(kind == "2001" ? "2012_256" : "2001")));
+            Assert.Throws<CryptographicException>(() => formatter.SetKey(RSA.Create()));
+        }
+
+        [Fact]
+        public void ExportedKeyVerifiesAndPublicOnlyKeyCannotSign()
+        {
+            Gost3410_2012_512 key = new Gost3410_2012_512();
+            byte[] hash = HashFor("2012_512", Abc);
+            byte[] signature = new Gost2012_512SignatureFormatter(key).CreateSignature(hash);
+
+            Gost3410Parameters exported = key.ExportParameters(true);
+            Assert.Equal(128, exported.PublicKey.Length);
+            Assert.Equal(64, exported.PrivateKey.Length);
+            Assert.Equal("1.2.643.7.1.1.2.3", exported.DigestParamSet);
+            Gost3410_2012_512 copy = new Gost3410_2012_512();
+            copy.ImportParameters(exported);
+            Assert.True(new Gost2012_512SignatureDeformatter(copy).VerifySignature(hash, signature));
+            Assert.True(new Gost2012_512SignatureDeformatter(key).VerifySignature(hash, new Gost2012_512SignatureFormatter(copy).CreateSignature(hash)));
+
+            Gost3410_2012_512 publicOnly = new Gost3410_2012_512();
+            publicOnly.ImportParameters(key.ExportParameters(false));
+            Assert.Null(key.ExportParameters(false).PrivateKey);
+            Assert.True(new Gost2012_512SignatureDeformatter(publicOnly).VerifySignature(hash, signature));
+            Assert.Throws<CryptographicException>(() => new Gost2012_512SignatureFormatter(publicOnly).CreateSignature(hash));
+        }
+    }
+}
