@@ -14,7 +14,8 @@ namespace CalveLix.Security.Tests
     {
         private const string Prefix = "CalveLix.Security.Cryptography.";
 
-        // Reference values computed once with Debian's libengine-gost-openssl (openssl dgst/enc -engine gost).
+        // Reference values computed once with Debian's libengine-gost-openssl (openssl dgst/enc -engine gost;
+        // GOST 28147 with CRYPT_PARAMS=id-Gost28147-89-CryptoPro-A-ParamSet, -gost89-cbc -nopad).
         private static readonly byte[] Abc = Encoding.ASCII.GetBytes("abc");
         private static readonly byte[] Key32 = Convert.FromHexString("000102030405060708090a0b0c0d0e0f101112131415161718191a1b1c1d1e1f");
         private static readonly byte[] Rfc7836Data = Convert.FromHexString("0126bdb87800af214341456563780100");
@@ -142,6 +143,64 @@ namespace CalveLix.Security.Tests
             Assert.Null(key.ExportParameters(false).PrivateKey);
             Assert.True(new Gost2012_512SignatureDeformatter(publicOnly).VerifySignature(hash, signature));
             Assert.Throws<CryptographicException>(() => new Gost2012_512SignatureFormatter(publicOnly).CreateSignature(hash));
+        }
+
+        [Fact]
+        public void Gost28147EncryptsAsEncryptedXmlAndMatchesOpenSsl()
+        {
+            using Gost28147 gost = Gost28147.Create();
+            gost.Mode = CipherMode.CBC;
+            gost.Padding = PaddingMode.ISO10126;
+            byte[] cipher = gost.CreateEncryptor().TransformFinalBlock(Abc, 0, Abc.Length);
+            Assert.Equal(8, cipher.Length);
+            Assert.Equal(Abc, gost.CreateDecryptor().TransformFinalBlock(cipher, 0, cipher.Length));
+
+            gost.Key = Key32;
+            gost.IV = Convert.FromHexString("0001020304050607");
+            gost.Padding = PaddingMode.None;
+            byte[] plain = Encoding.ASCII.GetBytes("0123456789abcdefFEDCBA9876543210");
+            Assert.Equal("9812a6b87a9ebb66df582475d685c9be4ac982f9224a488cce86a8110a45d3dc",
+                Convert.ToHexStringLower(gost.CreateEncryptor().TransformFinalBlock(plain, 0, plain.Length)));
+        }
+
+        [Theory]
+        [InlineData(GostKeyWrapMethod.GostKeyWrap)]
+        [InlineData(GostKeyWrapMethod.CryptoProKeyWrap)]
+        [InlineData(GostKeyWrapMethod.CryptoPro12KeyWrap)]
+        public void KeyWrapRoundTripsAndRefusesChangedByte(GostKeyWrapMethod method)
+        {
+            using Gost28147 kek = Gost28147.Create();
+            using Gost28147 session = Gost28147.Create();
+            byte[] wrapped = kek.Wrap(session, method);
+            Assert.Equal(session.Key, kek.Unwrap(wrapped, method).Key);
+            wrapped[20] ^= 1;
+            Assert.Throws<CryptographicException>(() => kek.Unwrap(wrapped, method));
+        }
+
+        [Theory]
+        [InlineData("2001", GostKeyWrapMethod.CryptoProKeyWrap)]
+        [InlineData("2012_256", GostKeyWrapMethod.GostKeyWrap)]
+        [InlineData("2012_256", GostKeyWrapMethod.CryptoPro12KeyWrap)]
+        [InlineData("2012_512", GostKeyWrapMethod.CryptoPro12KeyWrap)]
+        public void KeyExchangeRoundTripsAndRefusesAnotherKey(string kind, GostKeyWrapMethod method)
+        {
+            dynamic recipient = NewKey(kind), other = NewKey(kind);
+            using Gost28147 session = Gost28147.Create();
+            byte[] data = new GostKeyExchangeFormatter(recipient).CreateKeyExchangeData(session, method);
+            Assert.Equal(session.Key, new GostKeyExchangeDeformatter(recipient).DecryptKeyExchangeData(data).Key);
+            Assert.Throws<CryptographicException>(() => (object)new GostKeyExchangeDeformatter(other).DecryptKeyExchangeData(data));
+        }
+
+        [Fact]
+        public void CertificatePublicKeyVerifiesItsPrivateTwin()
+        {
+            Gost3410_2012_256 key = new Gost3410_2012_256();
+            using X509Certificate2 certificate = Certificate(key, "1.2.643.7.1.1.1.1");
+            byte[] hash = HashFor("2012_256", Abc);
+            byte[] signature = new Gost2012_256SignatureFormatter(key).CreateSignature(hash);
+            Gost3410_2012_256 publicKey = certificate.GetGost3410_2012_256PublicKey();
+            Assert.True(new Gost2012_256SignatureDeformatter(publicKey).VerifySignature(hash, signature));
+            Assert.Throws<CryptographicException>(() => certificate.GetGost3410PublicKey());
         }
     }
 }
