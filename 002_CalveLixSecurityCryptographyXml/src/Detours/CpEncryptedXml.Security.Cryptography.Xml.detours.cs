@@ -264,7 +264,7 @@ namespace CalveLix.Security.Cryptography.Xml.Detours {
 
                 // The key type must match one of the OIDs accepted above. A certificate whose key
                 // object is of another type throws, even though its OID passed the filter.
-                AsymmetricAlgorithm publicKey = certificate.PublicKey.Key;
+                AsymmetricAlgorithm publicKey = CpUtils.GetAnyPublicKey(certificate);
 
                 if (publicKey is Gost3410) {
                     ek.CipherData.CipherValue = CpEncryptedXml.EncryptKey(sessionKey, publicKey as Gost3410);
@@ -442,7 +442,7 @@ namespace CalveLix.Security.Cryptography.Xml.Detours {
                 KeyInfoX509Data kiData = clause as KeyInfoX509Data;
                 if (kiData != null) {
                     // collect the certificates that are in the bag
-                    X509Certificate2Collection certificateCollection = CpUtils.BuildBagOfCerts(kiData, CpUtils.X509KeyStorageFlags.DecryptionDefault);
+                    X509Certificate2Collection certificateCollection = CpUtils.BuildBagOfCerts(kiData, (int)CpCertUsageType.Decryption);
                     foreach (X509Certificate2 certificate in certificateCollection) {
                         // The private key is disposed after each attempt. Only the unwrapped
                         // symmetric algorithm leaves this block.
@@ -737,11 +737,11 @@ namespace CalveLix.Security.Cryptography.Xml.Detours {
             if (gost28147Algorithm != null) {
                 // The URIs are compared in order, so the first match decides the wrap method.
                 if (encryptionKeyAlgorithm.Equals(CpEncryptedXml.XmlEncGostCryptoProKeyWrapUrl)) {
-                    return gost28147Algorithm.Unwrap(keyData, GostKeyWrapMethod.KeyDiversification);
-                } else if (encryptionKeyAlgorithm.Equals(CpEncryptedXml.XmlEncGostCryptoPro12KeyWrapUrl)) {
                     return gost28147Algorithm.Unwrap(keyData, GostKeyWrapMethod.CryptoProKeyWrap);
+                } else if (encryptionKeyAlgorithm.Equals(CpEncryptedXml.XmlEncGostCryptoPro12KeyWrapUrl)) {
+                    return gost28147Algorithm.Unwrap(keyData, GostKeyWrapMethod.CryptoPro12KeyWrap);
                 } else if (encryptionKeyAlgorithm.Equals(CpEncryptedXml.XmlEncGost28147KeyWrapUrl)) {
-                    return gost28147Algorithm.Unwrap(keyData, GostKeyWrapMethod.NoWrap);
+                    return gost28147Algorithm.Unwrap(keyData, GostKeyWrapMethod.GostKeyWrap);
                 } else {
                     throw new CryptographicException(CPSR.GetString("Cryptography_Xml_MissingAlgorithm"));
                 }

@@ -175,7 +175,7 @@ namespace CalveLix.Security.Cryptography.Xml.Detours
                 while (m_x509Enum.MoveNext())
                 {
                     var current = (X509Certificate2)m_x509Enum.Current;
-                    if (current != null) return current.PublicKey.Key;
+                    if (current != null) return CpUtils.GetAnyPublicKey(current);
                 }
 
                 return null;

@@ -4,6 +4,7 @@ using System;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using System.Security.Cryptography.Xml;
 using System.Threading;
 using System.Xml.Schema;
 using HarmonyLib;
@@ -26,6 +27,8 @@ namespace CalveLix.Security.Cryptography.Xml.Detours
         private static Type _originalType;
 
         private static MethodInfo _getBuildBagOfCertsMethod;
+
+        private static MethodInfo _getAnyPublicKeyMethod;
 
         private static object InternalSyncObject
         {
@@ -81,6 +84,25 @@ namespace CalveLix.Security.Cryptography.Xml.Detours
             }
         }
 
+        private static MethodInfo GetAnyPublicKeyMethod
+        {
+            get
+            {
+                if (_getAnyPublicKeyMethod != null) return _getAnyPublicKeyMethod;
+                lock (InternalSyncObject)
+                {
+                    _getAnyPublicKeyMethod = OriginalType.GetMethod("GetAnyPublicKey",
+                        BindingFlags.NonPublic | BindingFlags.Static);
+                    if (_getAnyPublicKeyMethod == null)
+                        throw new Exception(
+                            "Can not find GetAnyPublicKey method");
+                    Thread.MemoryBarrier();
+                }
+
+                return _getAnyPublicKeyMethod;
+            }
+        }
+
         internal static string ExtractIdFromLocalUri(string uri)
         {
             // Expects a local reference that starts with '#'. "#abc" gives "abc", and "#" gives an
@@ -117,6 +139,14 @@ namespace CalveLix.Security.Cryptography.Xml.Detours
         {
             return (X509Certificate2Collection)GetBuildBagOfCertsMethod?.Invoke(null,
                 new object[] { keyInfoX509Data, certUsageType });
+        }
+
+        /// <summary>
+        /// The platform's public key of the certificate, which UtilsDetour answers for GOST keys.
+        /// </summary>
+        internal static AsymmetricAlgorithm GetAnyPublicKey(X509Certificate2 certificate)
+        {
+            return (AsymmetricAlgorithm)GetAnyPublicKeyMethod.Invoke(null, new object[] { certificate });
         }
     }
 }
