@@ -125,6 +125,42 @@ namespace CalveLix.Security.Tests
         }
 
         [Fact]
+        public void NestedEncryptedKeyUnwrapsOuterKey()
+        {
+            using Gost28147 session = Gost28147.Create();
+            using Gost28147 kek = Gost28147.Create();
+            Gost3410_2012_512 recipient = new Gost3410_2012_512();
+            EncryptedKey inner = Key(CpEncryptedXml.EncryptKey(kek, recipient, GostKeyWrapMethod.CryptoPro12KeyWrap),
+                CpEncryptedXml.XmlEncGost2012_512KeyTransportUrl, new KeyInfoName("recipient"));
+            EncryptedKey outer = Key(CpEncryptedXml.EncryptKey(session, kek, GostKeyWrapMethod.CryptoPro12KeyWrap),
+                CpEncryptedXml.XmlEncGostCryptoPro12KeyWrapUrl, new KeyInfoEncryptedKey(inner));
+            XmlDocument loaded = Encrypt(session, new KeyInfoEncryptedKey(outer));
+
+            EncryptedXml encryptedXml = new EncryptedXml(loaded);
+            encryptedXml.AddKeyNameMapping("recipient", recipient);
+            encryptedXml.DecryptDocument();
+            Assert.Equal(Plain, loaded.OuterXml);
+        }
+
+        [Theory]
+        [InlineData("2001")]
+        [InlineData("2012_256")]
+        [InlineData("2012_512")]
+        public void EncryptKeyAndDecryptKeyWorkOnTheirOwn(string kind)
+        {
+            dynamic recipient = CryptographyTests.NewKey(kind);
+            using Gost28147 session = Gost28147.Create();
+            byte[] data = CpEncryptedXml.EncryptKey(session, recipient);
+            SymmetricAlgorithm decrypted = CpEncryptedXml.DecryptKey(data, recipient, CpEncryptedXml.XmlEncGost28147Url);
+            Assert.Equal(session.Key, decrypted.Key);
+
+            using Gost28147 kek = Gost28147.Create();
+            byte[] wrapped = CpEncryptedXml.EncryptKey(session, kek, GostKeyWrapMethod.CryptoProKeyWrap);
+            Assert.Equal(session.Key, CpEncryptedXml.DecryptKey(wrapped, kek, CpEncryptedXml.XmlEncGost28147Url, CpEncryptedXml.XmlEncGostCryptoProKeyWrapUrl).Key);
+            Assert.Throws<CryptographicException>(() => CpEncryptedXml.DecryptKey(wrapped, kek, CpEncryptedXml.XmlEncGost28147Url, CpEncryptedXml.XmlEncGostCryptoPro12KeyWrapUrl));
+        }
+
+        [Fact]
         public void RsaCertificateInStoreDecryptsGostData()
         {
             using RSA rsa = RSA.Create(2048);
