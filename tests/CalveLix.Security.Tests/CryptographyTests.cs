@@ -123,6 +123,21 @@ namespace CalveLix.Security.Tests
         }
 
         [Fact]
+        public void VerifiesSignatureMadeByOpenSsl()
+        {
+            // openssl genpkey -algorithm gost2012_256 -pkeyopt paramset:A; openssl dgst -md_gost12_256 -sign on "abc".
+            Gost3410_2012_256 key = new Gost3410_2012_256();
+            key.ImportParameters(new Gost3410Parameters
+            {
+                PublicKeyParamSet = "1.2.643.2.2.35.1",
+                DigestParamSet = "1.2.643.7.1.1.2.2",
+                PublicKey = Convert.FromHexString("1309174594045cea55a409cd8c7d0a2850d1f28dffbaf4a75776b103d478536e29ac0dc41948a079d90f94a31b0e247e0516af2ff449cbfa16a58af67e825b86"),
+            });
+            byte[] signature = Convert.FromHexString("c6e8e9038a14e7f8f50050c437eae7cfa11058338d2382be5f9142b797ea61a0622dc4679d923a4f8e59271badc5a1e14718d1c274da67a5a86db5f711e7a88c");
+            Assert.True(new Gost2012_256SignatureDeformatter(key).VerifySignature(HashFor("2012_256", Abc), signature));
+        }
+
+        [Fact]
         public void ExportedKeyVerifiesAndPublicOnlyKeyCannotSign()
         {
             Gost3410_2012_512 key = new Gost3410_2012_512();
