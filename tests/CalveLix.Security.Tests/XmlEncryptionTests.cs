@@ -122,6 +122,11 @@ namespace CalveLix.Security.Tests
             encryptedXml.AddKeyNameMapping("kek", kek);
             encryptedXml.DecryptDocument();
             Assert.Equal("tea", loaded.DocumentElement["item"].InnerText);
+
+            EncryptedKey loop = Key(new byte[44], CpEncryptedXml.XmlEncGostCryptoProKeyWrapUrl, new KeyInfoRetrievalMethod("#loop", EncryptedXml.XmlEncEncryptedKeyUrl));
+            loop.Id = "loop";
+            XmlDocument looped = Encrypt(session, new KeyInfoRetrievalMethod("#loop", EncryptedXml.XmlEncEncryptedKeyUrl), loop);
+            Assert.Throws<CryptoSignedXmlRecursionException>(() => new EncryptedXml(looped).DecryptDocument());
         }
 
         [Fact]
