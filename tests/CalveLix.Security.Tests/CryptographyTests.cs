@@ -68,7 +68,7 @@ namespace CalveLix.Security.Tests
         [Fact]
         public void InitializeRegistersOidsAndAlgorithms()
         {
-            Assert.Equal("1.2.643.7.1.1.1.1", CryptoConfig.MapNameToOID("Gost3411_2012_256"));
+            Assert.Equal("1.2.643.7.1.1.2.2", CryptoConfig.MapNameToOID("Gost3411_2012_256"));
             Assert.Equal("1.2.643.2.2.9", CryptoConfig.MapNameToOID("http://www.w3.org/2001/04/xmldsig-more#gostr3411"));
             Assert.Equal("1.2.643.2.2.21", CryptoConfig.MapNameToOID("Gost28147"));
             Assert.IsType<HMACGost3411_2012_512>(CryptoConfig.CreateFromName("HMACGOST3411_2012_512"));

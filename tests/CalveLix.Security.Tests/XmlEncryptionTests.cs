@@ -92,6 +92,7 @@ namespace CalveLix.Security.Tests
         [InlineData(null, null)]
         [InlineData(CpEncryptedXml.XmlEncGostCryptoProKeyWrapUrl, GostKeyWrapMethod.CryptoProKeyWrap)]
         [InlineData(CpEncryptedXml.XmlEncGostCryptoPro12KeyWrapUrl, GostKeyWrapMethod.CryptoPro12KeyWrap)]
+        [InlineData(CpEncryptedXml.XmlEncGost28147KeyWrapUrl, GostKeyWrapMethod.GostKeyWrap)]
         public void KeyNameMappedToGostKeyDecrypts(string wrapUrl, GostKeyWrapMethod? method)
         {
             using Gost28147 session = Gost28147.Create();

@@ -91,6 +91,10 @@ namespace CalveLix.Security.Tests
             Assert.True(Load(signed).CheckSignature());
             Assert.True(Load(signed).CheckSignature(certificate, true));
             Assert.False(Load(signed).CheckSignature(CryptographyTests.Certificate(new Gost3410_2012_256(), "1.2.643.7.1.1.1.1"), true));
+
+            KeyInfoX509Data bag = new KeyInfoX509Data(CryptographyTests.Certificate(new Gost3410_2012_256(), "1.2.643.7.1.1.1.1"));
+            bag.AddCertificate(certificate);
+            Assert.True(Load(Sign(key, CpSignedXml.XmlDsigGost3411_2012_256Url, bag)).CheckSignature());
         }
     }
 }

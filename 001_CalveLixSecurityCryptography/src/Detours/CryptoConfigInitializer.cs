@@ -15,13 +15,8 @@ namespace CalveLix.Security.Cryptography.Detours
         private const string OID_GOST3410_2012_256 = "1.2.643.7.1.1.1.1";
         private const string OID_GOST3410_2012_512 = "1.2.643.7.1.1.1.2";
         private const string OID_GOST3411 = "1.2.643.2.2.9";
-        /// <summary>
-        /// This string is the same as OID_GOST3410_2012_256, and the one below matches
-        /// OID_GOST3410_2012_512. MapNameToOID therefore gives the same OID for the signature and
-        /// hash names of each size.
-        /// </summary>
-        private const string OID_GOST3411_2012_256 = "1.2.643.7.1.1.1.1";
-        private const string OID_GOST3411_2012_512 = "1.2.643.7.1.1.1.2";
+        private const string OID_GOST3411_2012_256 = "1.2.643.7.1.1.2.2";
+        private const string OID_GOST3411_2012_512 = "1.2.643.7.1.1.2.3";
         private const string OID_GOST28147 = "1.2.643.2.2.21";
 
         /// <summary>
@@ -82,8 +77,7 @@ namespace CalveLix.Security.Cryptography.Detours
                 "http://www.w3.org/2001/04/xmldsig-more#gostr3411",
                 "urn:ietf:params:xml:ns:cpxmlsec:algorithms:gostr3411"
             });
-            // These hash URIs are bound to OIDs that differ from the OID_GOST3411_2012_*
-            // constants.
+            // These hash URIs are bound to the same OIDs as the OID_GOST3411_2012_* constants.
             CryptoConfig.AddOID("1.2.643.7.1.1.2.2", new string[] { "urn:ietf:params:xml:ns:cpxmlsec:algorithms:gostr34112012-256" });
             CryptoConfig.AddOID("1.2.643.7.1.1.2.3", new string[] { "urn:ietf:params:xml:ns:cpxmlsec:algorithms:gostr34112012-512" });
         }

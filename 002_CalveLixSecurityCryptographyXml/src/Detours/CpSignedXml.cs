@@ -110,6 +110,18 @@ namespace CalveLix.Security.Cryptography.Xml.Detours
                 ref IEnumerator ____x509Enum,
                 ref AsymmetricAlgorithm __result)
             {
+                // The certificates of the last X509Data clause come first, before the KeyInfo
+                // enumerator moves on.
+                if (____x509Enum != null)
+                {
+                    var nextKey = GetNextCertificatePublicKey(____x509Enum);
+                    if (nextKey != null)
+                    {
+                        __result = nextKey;
+                        return false;
+                    }
+                }
+
                 // Created lazily on the first call. Later calls continue the same enumeration and
                 // do not restart it.
                 if (____keyInfoEnum == null) ____keyInfoEnum = __instance.KeyInfo.GetEnumerator();
@@ -145,9 +157,8 @@ namespace CalveLix.Security.Cryptography.Xml.Detours
                         return false;
                     }
 
-                    // An X509Data clause yields the public key of its first certificate. The rest
-                    // of that bag is not visited on later calls, because the next call moves the
-                    // KeyInfo enumerator on.
+                    // An X509Data clause yields the public key of its first certificate. Later
+                    // calls give the rest of that bag before the next clause.
                     if (____keyInfoEnum.Current is KeyInfoX509Data x509Data)
                     {
                         // 0 is the Verification usage value.
