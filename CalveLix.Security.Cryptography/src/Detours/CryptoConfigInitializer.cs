@@ -77,9 +77,8 @@ namespace CalveLix.Security.Cryptography.Detours
                 "http://www.w3.org/2001/04/xmldsig-more#gostr3411",
                 "urn:ietf:params:xml:ns:cpxmlsec:algorithms:gostr3411"
             });
-            // These hash URIs are bound to the same OIDs as the OID_GOST3411_2012_* constants.
-            CryptoConfig.AddOID("1.2.643.7.1.1.2.2", new string[] { "urn:ietf:params:xml:ns:cpxmlsec:algorithms:gostr34112012-256" });
-            CryptoConfig.AddOID("1.2.643.7.1.1.2.3", new string[] { "urn:ietf:params:xml:ns:cpxmlsec:algorithms:gostr34112012-512" });
+            CryptoConfig.AddOID(OID_GOST3411_2012_256, new string[] { "urn:ietf:params:xml:ns:cpxmlsec:algorithms:gostr34112012-256" });
+            CryptoConfig.AddOID(OID_GOST3411_2012_512, new string[] { "urn:ietf:params:xml:ns:cpxmlsec:algorithms:gostr34112012-512" });
         }
         /// <summary>
         /// Maps names to concrete types, so that CryptoConfig.CreateFromName can build HMAC,
@@ -87,51 +86,42 @@ namespace CalveLix.Security.Cryptography.Detours
         /// </summary>
         internal static void InitAlgorithms()
         {
-            Type HMACGost3411Type = typeof(HMACGost3411);
-            Type HMACGost3411_2012_256Type = typeof(HMACGost3411_2012_256);
-            Type HMACGost3411_2012_512Type = typeof(HMACGost3411_2012_512);
-            Type GostSignatureFormatterType = typeof(GostSignatureFormatter);
-            Type Gost2012_256SignatureFormatterType = typeof(Gost2012_256SignatureFormatter);
-            Type Gost2012_512SignatureFormatterType = typeof(Gost2012_512SignatureFormatter);
-            Type GostSignatureDeformatterType = typeof(GostSignatureDeformatter);
-            Type Gost2012_256SignatureDeformatterType = typeof(Gost2012_256SignatureDeformatter);
-            Type Gost2012_512SignatureDeformatterType = typeof(Gost2012_512SignatureDeformatter);
-            CryptoConfig.AddAlgorithm(HMACGost3411Type, new string[]
+            CryptoConfig.AddAlgorithm(typeof(HMACGost3411), new string[]
             {
                  "HMACGOST3411"
              });
-            CryptoConfig.AddAlgorithm(HMACGost3411_2012_256Type, new string[]
+            CryptoConfig.AddAlgorithm(typeof(HMACGost3411_2012_256), new string[]
             {
                  "HMACGOST3411_2012_256"
              });
-            CryptoConfig.AddAlgorithm(HMACGost3411_2012_512Type, new string[]
+            CryptoConfig.AddAlgorithm(typeof(HMACGost3411_2012_512), new string[]
             {
                  "HMACGOST3411_2012_512"
              });
-            CryptoConfig.AddAlgorithm(GostSignatureFormatterType, new string[]
+            CryptoConfig.AddAlgorithm(typeof(GostSignatureFormatter), new string[]
             {
                  "CalveLix.Security.Cryptography.GostSignatureFormatter"
              });
             // The registered name is spelled "Gost_2012_256", unlike the type name. CreateFromName
             // needs this exact string, and the same holds for the other 2012 formatters and
             // deformatters.
-            CryptoConfig.AddAlgorithm(Gost2012_256SignatureFormatterType, new string[]
+            CryptoConfig.AddAlgorithm(typeof(Gost2012_256SignatureFormatter), new string[]
             {
                  "CalveLix.Security.Cryptography.Gost_2012_256SignatureFormatter"
              });
-            CryptoConfig.AddAlgorithm(Gost2012_512SignatureFormatterType, new string[]
+            CryptoConfig.AddAlgorithm(typeof(Gost2012_512SignatureFormatter), new string[]
             {
                  "CalveLix.Security.Cryptography.Gost_2012_512SignatureFormatter"
              });
-            CryptoConfig.AddAlgorithm(GostSignatureDeformatterType, new string[]
+            CryptoConfig.AddAlgorithm(typeof(GostSignatureDeformatter), new string[]
             {
                  "CalveLix.Security.Cryptography.GostSignatureDeformatter"
              });
-            CryptoConfig.AddAlgorithm(Gost2012_256SignatureDeformatterType, new string[]
+            CryptoConfig.AddAlgorithm(typeof(Gost2012_256SignatureDeformatter), new string[]
             {
                  "CalveLix.Security.Cryptography.Gost_2012_256SignatureDeformatter"
              });
-            CryptoConfig.AddAlgorithm(Gost2012_512SignatureDeformatterType, new string[]
+            CryptoConfig.AddAlgorithm(typeof(Gost2012_512SignatureDeformatter), new string[]
             {
                  "CalveLix.Security.Cryptography.Gost_2012_512SignatureDeformatter"
              });
