@@ -100,7 +100,7 @@ namespace CalveLix.Security.Cryptography.Xml.Detours {
                 //
                 // 更改为使用 IEnumerator 遍历解密密钥提示项。
                 IEnumerator keyInfoEnumerator = encryptedData.KeyInfo.GetEnumerator();
-                KeyInfoRetrievalMethod kiKey;
+                KeyInfoRetrievalMethod kiRetrievalMethod;
                 KeyInfoName kiName;
                 KeyInfoEncryptedKey kiEncKey;
                 EncryptedKey xmlEncryptedKey = null;
@@ -150,11 +150,11 @@ namespace CalveLix.Security.Cryptography.Xml.Detours {
                         break;   // 直接跳出循环
                     }
 
-                    kiKey = keyInfoEnumerator.Current as KeyInfoRetrievalMethod;
-                    if (kiKey != null) {
+                    kiRetrievalMethod = keyInfoEnumerator.Current as KeyInfoRetrievalMethod;
+                    if (kiRetrievalMethod != null) {
                         // The URI must be a same-document reference. The referenced element is
                         // loaded as an EncryptedKey and nothing else is tried after it.
-                        String idref = CpUtils.ExtractIdFromLocalUri(kiKey.Uri);
+                        String idref = CpUtils.ExtractIdFromLocalUri(kiRetrievalMethod.Uri);
 
                         xmlEncryptedKey = new EncryptedKey();
                         xmlEncryptedKey.LoadXml(_.GetIdElement(____document, idref).OriginalObject);
@@ -256,7 +256,7 @@ namespace CalveLix.Security.Cryptography.Xml.Detours {
                 ed.Type = EncryptedXml.XmlEncElementUrl;
                 ed.EncryptionMethod = new System.Security.Cryptography.Xml.EncryptionMethod(CpEncryptedXml.XmlEncGost28147Url);
                 EncryptedKey ek = new EncryptedKey();
-                KeyInfoX509Data x509 = new KeyInfoX509Data((X509Certificate)certificate);
+                KeyInfoX509Data x509 = new KeyInfoX509Data(certificate);
                 ek.KeyInfo.AddClause(x509);
 
                 // Create a new random symmetric key to encrypt the data with
@@ -476,9 +476,9 @@ namespace CalveLix.Security.Cryptography.Xml.Detours {
                     break;
                 }
 
-                KeyInfoRetrievalMethod kiKey = clause as KeyInfoRetrievalMethod;
-                if (kiKey != null) {
-                    String idref = CpUtils.ExtractIdFromLocalUri(kiKey.Uri);
+                KeyInfoRetrievalMethod kiRetrievalMethod = clause as KeyInfoRetrievalMethod;
+                if (kiRetrievalMethod != null) {
+                    String idref = CpUtils.ExtractIdFromLocalUri(kiRetrievalMethod.Uri);
                     EncryptedKey ek = new EncryptedKey();
                     ek.LoadXml(_.GetIdElement(_._document.OriginalObject, idref).OriginalObject);
                     try {

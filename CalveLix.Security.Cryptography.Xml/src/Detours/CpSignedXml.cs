@@ -161,8 +161,7 @@ namespace CalveLix.Security.Cryptography.Xml.Detours
                     // calls give the rest of that bag before the next clause.
                     if (____keyInfoEnum.Current is KeyInfoX509Data x509Data)
                     {
-                        // 0 is the Verification usage value.
-                        ____x509Collection = Detours.CpUtils.BuildBagOfCerts(x509Data, 0);
+                        ____x509Collection = CpUtils.BuildBagOfCerts(x509Data, (int)CpCertUsageType.Verification);
                         if (____x509Collection.Count > 0)
                         {
                             ____x509Enum = ____x509Collection.GetEnumerator();
