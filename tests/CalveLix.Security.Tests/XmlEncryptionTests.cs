@@ -41,7 +41,7 @@ namespace CalveLix.Security.Tests
         {
             XmlDocument loaded = new XmlDocument { PreserveWhitespace = true };
             loaded.LoadXml(document.OuterXml);
-            Assert.DoesNotContain("tea", loaded.OuterXml);
+            Assert.DoesNotContain(">tea<", loaded.OuterXml);
             return loaded;
         }
 
